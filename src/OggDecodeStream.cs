@@ -71,6 +71,9 @@ namespace Rentanix
 					// into this method, and the flag stops that second pass.
 					disposed = true;
 					this.Close();
+					// ov_clear also closes the source stream through closeFunc.
+					ov_clear(pvf);
+					freeNative();
 				}
 			}
 
@@ -151,11 +154,61 @@ namespace Rentanix
 			//     メソッドは、現在のストリームが閉じられているときに呼び出されます。
 			public override long Position
 			{
+				get
+				{
+					if(disposed) throw new ObjectDisposedException("閉じたストリームにアクセスすることはできません。");
+
+					return ov_pcm_tell(pvf) * v_info->channels * 2;
+				}
 				set
 				{
 					// Setting the position goes through Seek, measured from the beginning.
 					this.Seek(value, SeekOrigin.Begin);
 				}
+			}
+
+			public override unsafe int Read(byte[] buffer, int offset, int count)
+			{
+				if(disposed) throw new ObjectDisposedException("閉じたストリームにアクセスすることはできません。");
+				if(buffer == null) throw new ArgumentNullException("buffer");
+				if(offset < 0) throw new ArgumentOutOfRangeException("offset");
+				if(count < 0) throw new ArgumentOutOfRangeException("count");
+				if(buffer.Length - offset < count) throw new ArgumentException("offset および count が配列の長さよりも大きくなります。");
+
+				// ov_read refuses a request smaller than one sample frame, so only whole frames are asked for.
+				count -= count % (v_info->channels * 2);
+				int totalRead = 0;
+				fixed(byte* p = buffer)
+				{
+					while(true)
+					{
+						totalRead += internalRead(p, offset + totalRead, count - totalRead);
+						if(!autoRepeat || count <= totalRead)
+						{
+							break;
+						}
+						// The decoded data has ended: playback goes on from the loop point.
+						int result = ov_pcm_seek(pvf, loopPointSample);
+						if(result < 0) throw new IOException("ov_pcm_seek 失敗["+result+"]");
+					}
+				}
+				return totalRead;
+			}
+
+			public override long Seek(long offset, SeekOrigin origin)
+			{
+				if(disposed) throw new ObjectDisposedException("閉じたストリームにアクセスすることはできません。");
+
+				if(origin == SeekOrigin.Current)
+				{
+					offset += this.Position;
+				}else if(origin == SeekOrigin.End)
+				{
+					offset += this.pcmStreamLength;
+				}
+				int result = ov_pcm_seek(pvf, offset / (v_info->channels * 2));
+				if(result < 0) throw new IOException("ov_pcm_seek 失敗["+result+"]");
+				return this.Position;
 			}
 			//
 			// Summary:
@@ -368,6 +421,62 @@ namespace Rentanix
 				}
 			}
 
+			private void init(Stream oggVorbisStream)
+			{
+				baseStream = oggVorbisStream;
+				datasource = (IntPtr*)Marshal.AllocHGlobal(sizeof(IntPtr));
+				*datasource = GCHandle.ToIntPtr(GCHandle.Alloc(oggVorbisStream));
+				pvf = (OggVorbis_File*)Marshal.AllocHGlobal(sizeof(OggVorbis_File));
+
+				int result = ov_open_callbacks(datasource, pvf, null, 0, callbacks);
+				if(result == 0 && ov_seekable(pvf) == 0)
+				{
+					// Length, Seek and the loop need a seekable source; OV_ENOSEEK is the decoder's code for that.
+					ov_clear(pvf);
+					result = -138;
+				}
+				if(result != 0)
+				{
+					freeNative();
+					throw new IOException("ov_open_callbacks 失敗["+result+"]");
+				}
+				v_info = ov_info(pvf, -1);
+				pcmStreamLength = ov_pcm_total(pvf, -1) * v_info->channels * 2;
+			}
+
+			private void freeNative()
+			{
+				Marshal.FreeHGlobal((IntPtr)pvf);
+				GCHandle.FromIntPtr(*datasource).Free();
+				Marshal.FreeHGlobal((IntPtr)datasource);
+			}
+
+			//ov_callbacks の read 関数: size×nmemb バイトを読み、読めた要素数を返します
+			private static unsafe IntPtr readFunc(void* ptr, IntPtr size, IntPtr nmemb, void* datasource)
+			{
+				Stream stream = (Stream)GCHandle.FromIntPtr(*(IntPtr*)datasource).Target;
+				byte[] buffer = new byte[(long)size * (long)nmemb];
+				int read = stream.Read(buffer, 0, buffer.Length);
+				Marshal.Copy(buffer, 0, (IntPtr)ptr, read);
+				return (IntPtr)(read / (long)size);
+			}
+
+			//ov_callbacks の seek 関数: whence 0/1/2 は SeekOrigin の Begin/Current/End です
+			private static unsafe int seekFunc(void* datasource, long offset, int whence)
+			{
+				Stream stream = (Stream)GCHandle.FromIntPtr(*(IntPtr*)datasource).Target;
+				if(!stream.CanSeek) return -1;
+				stream.Seek(offset, (SeekOrigin)whence);
+				return 0;
+			}
+
+			//ov_callbacks の close 関数: データソースのストリームを閉じます
+			private static unsafe int closeFunc(void* datasource)
+			{
+				((Stream)GCHandle.FromIntPtr(*(IntPtr*)datasource).Target).Close();
+				return 0;
+			}
+
 			//ov_callbacks の tell 関数: データソースのストリーム位置を返します
 			private static unsafe int tellFunc(void* datasource)
 			{
@@ -394,7 +503,19 @@ namespace Rentanix
 			[DllImport("vorbisfile.dll", CallingConvention = CallingConvention.Cdecl)]
 			private static extern int ov_open_callbacks(void* datasource, OggVorbis_File* vf, sbyte* initial, int ibytes, ov_callbacks callbacks);
 
+			// The delegates stay referenced here for as long as the class can be called back.
+			private static readonly ov_read_func readDelegate = readFunc;
+			private static readonly ov_seek_func seekDelegate = seekFunc;
+			private static readonly ov_close_func closeDelegate = closeFunc;
+			private static readonly ov_tell_func tellDelegate = tellFunc;
+			private static readonly ov_callbacks callbacks = new ov_callbacks {
+				read_func = Marshal.GetFunctionPointerForDelegate(readDelegate),
+				seek_func = Marshal.GetFunctionPointerForDelegate(seekDelegate),
+				close_func = Marshal.GetFunctionPointerForDelegate(closeDelegate),
+				tell_func = Marshal.GetFunctionPointerForDelegate(tellDelegate) };
+
 			private Stream baseStream;
+			private IntPtr* datasource;
 			private OggVorbis_File* pvf;
 			private vorbis_info* v_info;
 			private Int64 pcmStreamLength;
