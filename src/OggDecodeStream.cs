@@ -7,7 +7,6 @@ using System.Runtime.CompilerServices;
 using System.Runtime.ConstrainedExecution;
 using Microsoft.VisualC;
 using System.Security.Permissions;
-using System.Runtime.InteropServices;
 using System.Xml.Serialization;
 using System.IO;
 											
