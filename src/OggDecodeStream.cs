@@ -255,7 +255,7 @@ namespace Rentanix
 				if(0 < count)
 				{
 					int read;
-					sbyte* seekPosition = (sbyte*)(buffer + offset);
+					sbyte* destination = (sbyte*)(buffer + offset);
 
 					// ov_read may return fewer bytes than asked, so reading continues until count
 					// is filled or the decoder reports the end of data.
@@ -266,7 +266,7 @@ namespace Rentanix
 						// BitsPerSample returning 16. The request shrinks by what is already read,
 						// so for a count of 4096 after a 1500-byte read the next call asks for
 						// 2596.
-						read = ov_read(pvf, seekPosition + totalRead, count - totalRead,
+						read = ov_read(pvf, destination + totalRead, count - totalRead,
 							0, 2 , 1, null);
 						// Zero means the decoded data has ended; whatever was gathered so far is
 						// returned as a short read.
